@@ -211,33 +211,6 @@ internal static class SecureDesktopVerification
     }
 }
 
-internal sealed class SessionBanner : Form
-{
-    public event Action? StopRequested;
-    /// <summary>
-    /// Swaps the two-line label between the blocked-input text and the active-session text.
-    /// </summary>
-    public void SetInputBlocked(bool blocked) => label.Text = blocked ? "Comandi locali bloccati\nCtrl+Alt+Canc per sbloccare" : "Assistenza attiva\nCtrl+Alt+F12 per terminare";
-    private readonly Label label = new() { ForeColor = Color.White, Dock = DockStyle.Fill, Padding = new Padding(7, 4, 0, 0) };
-    public SessionBanner()
-    {
-        Text = "DalsaRio · Assistenza attiva"; Icon = BrandTheme.Icon; FormBorderStyle = FormBorderStyle.FixedToolWindow; TopMost = true; ShowInTaskbar = false;
-        ClientSize = new Size(320, 42); StartPosition = FormStartPosition.Manual;
-        // Width here is the outer width worked out from ClientSize. The banner sits 12 pixels from
-        // the right edge of the primary working area and 8 pixels below its top.
-        Location = new Point(Screen.PrimaryScreen!.WorkingArea.Right - Width - 12, Screen.PrimaryScreen.WorkingArea.Top + 8);
-        BackColor = BrandTheme.Primary; SetInputBlocked(false);
-        Button stop = new() { Text = "INTERROMPI", Dock = DockStyle.Right, Width = 94, BackColor = Color.FromArgb(185, 42, 53), ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
-        BrandTheme.StyleButton(stop, false);
-        // Docking is laid out in reverse z-order, so the button added second is docked right first
-        // and the label fills the rest.
-        Controls.Add(label); Controls.Add(stop);
-        stop.Click += (_, _) => StopRequested?.Invoke();
-        // Closing the banner by any means raises the same stop request as the button.
-        FormClosed += (_, _) => StopRequested?.Invoke();
-    }
-}
-
 internal static class TransportTrust
 {
     public static bool Accept(X509Certificate? certificate, SslPolicyErrors errors)

@@ -286,7 +286,7 @@ namespace DalsaRio.Desktop
                             // Chunks are sent on the exchange lifetime token rather than the
                             // transfer token, so a frame is never half sent. Cancellation is
                             // checked between chunks instead.
-                            await send(PayloadKind.ClipboardData, packet, lifetime.Token).ConfigureAwait(false);
+                            await send(PayloadKind.ClipboardChunk, packet, lifetime.Token).ConfigureAwait(false);
                             offset += read; sent += read;
                             // The short delay between file chunks keeps the connection free for
                             // other traffic, and it gives a revocation time to arrive during a
@@ -301,7 +301,7 @@ namespace DalsaRio.Desktop
                     }
                 }
                 ct.ThrowIfCancellationRequested();
-                await SendJsonAsync(PayloadKind.ClipboardDone, new ClipboardOffer { Id = transfer.Id, Hashes = hashes.ToArray() }).ConfigureAwait(false);
+                await SendJsonAsync(PayloadKind.ClipboardCommit, new ClipboardOffer { Id = transfer.Id, Hashes = hashes.ToArray() }).ConfigureAwait(false);
                 await WaitReply(transfer.Completion.Task, ct).ConfigureAwait(false);
                 Status?.Invoke("Appunti trasferiti · puoi incollare sull'altro computer");
             }
@@ -318,6 +318,23 @@ namespace DalsaRio.Desktop
         private static async Task WaitReply(Task<bool> task, CancellationToken ct)
         {
             using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct)) { timeout.CancelAfter(TimeSpan.FromSeconds(30)); await Compat.WaitAsync(task, timeout.Token).ConfigureAwait(false); }
+        }
+
+        /// <summary>Enables or disables the exchange; disabling drops any copy in progress.</summary>
+        public void SetAllowed(bool value)
+        {
+            allowed = value;
+            if (value) return;
+            lock (gate) { DropIncoming(); outgoing?.Stop(); }
+        }
+
+        public void Dispose()
+        {
+            if (disposed) return;
+            disposed = true; allowed = false;
+            backend.Changed -= Changed;
+            expiry.Dispose(); lifetime.Cancel();
+            lock (gate) { DropIncoming(); outgoing?.Stop(); }
         }
 
         public async Task HandleAsync(PayloadKind kind, byte[] data)
@@ -342,7 +359,7 @@ namespace DalsaRio.Desktop
                         else { ClipboardContent.Validate(offer.Kind, offer.Entries); incoming = new Incoming(offer, cache, revision); cacheBytes += offer.Entries.Sum(entry => entry.Length); await Reply(offer.Id, "ready").ConfigureAwait(false); }
                         break;
                     }
-                    case PayloadKind.ClipboardReply:
+                    case PayloadKind.ClipboardResult:
                     {
                         var reply = ReadMetadata(data);
                         lock (gate) if (outgoing != null && outgoing.Id == reply.Id)
@@ -357,7 +374,7 @@ namespace DalsaRio.Desktop
                             }
                         break;
                     }
-                    case PayloadKind.ClipboardData:
+                    case PayloadKind.ClipboardChunk:
                     {
                         // A data packet needs the 28-byte header and at least one payload byte.
                         if (data.Length < 29 || data.Length > 28 + FrameCodec.MaximumPayload) throw new InvalidDataException("Frammento appunti non valido.");
@@ -365,7 +382,7 @@ namespace DalsaRio.Desktop
                         lock (gate) { if (incoming == null || incoming.Offer.Id != id) throw new InvalidDataException("Copia appunti non richiesta."); transfer = incoming; transfer.Write(data); }
                         break;
                     }
-                    case PayloadKind.ClipboardDone:
+                    case PayloadKind.ClipboardCommit:
                     {
                         var done = ReadMetadata(data); Incoming transfer;
                         lock (gate) { if (incoming == null || incoming.Offer.Id != done.Id) throw new InvalidDataException("Copia appunti non valida."); transfer = incoming; }
@@ -428,7 +445,7 @@ namespace DalsaRio.Desktop
             return value;
         }
 
-        private Task Reply(string id, string result) { return SendJsonAsync(PayloadKind.ClipboardReply, new ClipboardOffer { Id = id, Result = result }); }
+        private Task Reply(string id, string result) { return SendJsonAsync(PayloadKind.ClipboardResult, new ClipboardOffer { Id = id, Result = result }); }
         private Task SendJsonAsync(PayloadKind kind, ClipboardOffer value) { return send(kind, Json.SerializeToUtf8Bytes(value), lifetime.Token); }
         private static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", ""); }
 

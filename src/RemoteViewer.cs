@@ -1,3 +1,9 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
 namespace DalsaRio.Desktop;
 
 using Protocol;

@@ -1,3 +1,7 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
 namespace DalsaRio.Desktop;
 
 /// <summary>

@@ -1,7 +1,7 @@
 /*
  * Enumerates the payload kinds carried on the session channel, with the allowed direction noted on
  * some entries. The enum is byte-backed, so each kind fits one byte, and the values run
- * consecutively from 1 to 18. Both sides must agree on these numbers, so existing values have to
+ * consecutively from 1 to 19. Both sides must agree on these numbers, so existing values have to
  * stay fixed when kinds are added.
  */
 namespace DalsaRio.Protocol;
@@ -42,4 +42,6 @@ public enum PayloadKind : byte
     VideoProbeAck = 17,
     /// <summary>Posizione cursore locale, separata dalla patch immagine.</summary>
     Cursor = 18,
+    /// <summary>Annullamento di una copia appunti in corso.</summary>
+    ClipboardCancel = 19,
 }
