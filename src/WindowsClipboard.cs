@@ -19,6 +19,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using DalsaRio.Protocol;
+using Message = System.Windows.Forms.Message;
 namespace DalsaRio.Desktop;
 
 internal interface IChangedClipboardBackend
