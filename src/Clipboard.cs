@@ -21,6 +21,8 @@ namespace DalsaRio.Desktop {
     /// The UTF-8 encoder throws on invalid surrogates instead of substituting, and writes no
     /// byte-order mark.
     /// </summary>
+    /// <summary>Clears received bytes that were not applied.</summary>
+    public void Dispose(){if(Bytes!=null)Array.Clear(Bytes,0,Bytes.Length);Bytes=null;}
     public static ClipboardContent Text(string value,long revision){return FromBytes("text",new UTF8Encoding(false,true).GetBytes(value),revision);}
     public static ClipboardContent FromBytes(string kind,byte[] bytes,long revision){return new ClipboardContent{Kind=kind,Bytes=bytes,Revision=revision,Entries=new[]{new ClipboardEntry{Name=kind,Length=bytes.Length}}};}
     /// <summary>

@@ -449,6 +449,19 @@ namespace DalsaRio.Desktop
         private Task SendJsonAsync(PayloadKind kind, ClipboardOffer value) { return send(kind, Json.SerializeToUtf8Bytes(value), lifetime.Token); }
         private static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", ""); }
 
+        /// <summary>Drops the incoming copy, only the one with this id when an id is given.</summary>
+        private void Drop(string id = null)
+        {
+            lock (gate) if (incoming != null && (id == null || incoming.Offer.Id == id)) DropIncoming();
+        }
+
+        /// <summary>Lets a best-effort reply finish in the background; a failed send is dropped.</summary>
+        private static async void Ignore(Task operation)
+        {
+            try { await operation.ConfigureAwait(false); }
+            catch (Exception ex) when (ex is IOException || ex is OperationCanceledException || ex is ObjectDisposedException) { }
+        }
+
         private void DropIncoming()
         {
             if (incoming == null) return;

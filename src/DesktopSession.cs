@@ -188,12 +188,12 @@ internal sealed class DesktopSession : IDisposable
     void Apply(InputCommand command)
     {
         InputReceived?.Invoke(command);
-        if (command.Type == "monitor") { monitor = command.Key; return; }
+        if (command.Kind == "monitor") { monitor = command.Key; return; }
         // The customer's own mouse keeps priority over remote pointer input.
-        if (command.Type is "move" or "button" or "wheel" && !priority.RemoteAllowed) return;
+        if (command.Kind is "move" or "button" or "wheel" && !priority.RemoteAllowed) return;
         try
         {
-            switch (command.Type)
+            switch (command.Kind)
             {
                 case "move": SetCursorPos(command.X, command.Y); break;
                 case "button": mouse_event(command.Button switch { 1 => command.Pressed ? 0x02u : 0x04u, 2 => command.Pressed ? 0x08u : 0x10u, _ => command.Pressed ? 0x20u : 0x40u }, 0, 0, 0, UIntPtr.Zero); break;

@@ -1,5 +1,8 @@
 using System;
 using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Drawing;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -97,6 +100,8 @@ internal sealed class RemoteViewer : Form
         status.Text = allowed ? "Collegamento cifrato · fai clic sullo schermo per controllare il PC" : "Solo visualizzazione · il cliente può abilitare mouse e tastiera";
     }
     public void SetStatus(string value) => status.Text = value;
+    /// <summary>Tells the technician whether this window's session now shares the clipboard.</summary>
+    public void SetClipboardFocus(bool enabled) => status.Text = enabled ? "Copia/incolla attivo per questo cliente." : "Copia/incolla attivo in un'altra sessione.";
     public void SetLocalInputBlock(bool blocked,bool available,string? error)
     {
         localBlocked=blocked;blockLocal.Enabled=available;blockLocal.Text=blocked?"Sblocca comandi cliente":"Blocca comandi cliente";

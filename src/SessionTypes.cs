@@ -13,7 +13,7 @@ using DalsaRio.Protocol;
 namespace DalsaRio.Desktop;
 
 /// <summary>One mouse or keyboard event: move, button, wheel, key, release or monitor.</summary>
-internal sealed record InputCommand(string Type, int X, int Y, int Key, int Button, int Delta, bool Pressed)
+internal sealed record InputCommand(string Kind, int X, int Y, int Key, int Button, int Delta, bool Pressed)
 {
     public InputCommand() : this("", 0, 0, 0, 0, 0, false) { }
 }

@@ -20,4 +20,7 @@ public sealed class OnlineClient
     public string ComputerName { get; set; } = "";
     public bool Laboratory { get; set; }
     public bool Busy { get; set; }
+    /// <summary>An interrupted assistance that can be resumed, with the seconds already counted.</summary>
+    public bool Resumable { get; set; }
+    public long Seconds { get; set; }
 }
