@@ -48,7 +48,7 @@ namespace DalsaRio.Desktop
             SetStatus("Collegamento al server MELVOLIX…");
             try
             {
-                await current.ConnectAsync("wss://assistenza.example",isOperator,identity?.Token ?? "",true);
+                await current.ConnectAsync(LaboratoryProfile.Enabled ? "wss://10.0.0.33:5444" : "wss://support.example",isOperator,identity?.Token ?? "",true);
                 if(connection==current)UpdateActions(true);
             }
             catch (Exception ex) when (ex is System.IO.IOException || ex is System.UnauthorizedAccessException || ex is System.Security.SecurityException || ex is ArgumentException || ex is System.Net.WebSockets.WebSocketException || ex is OperationCanceledException || ex is System.Net.Http.HttpRequestException)
