@@ -15,3 +15,5 @@ cp ca.crt /usr/local/share/ca-certificates/dalsario-test-ca.crt
 update-ca-certificates >/dev/null 2>&1 || true
 cert-sync --quiet /etc/ssl/certs/ca-certificates.crt
 grep -q " support.example" /etc/hosts || echo "127.0.0.1 support.example" >> /etc/hosts
+# Mono keeps the Windows registry in files: give this machine the MachineGuid that MachineIdentity reads.
+csharp -e 'using (var k = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Cryptography")) { if (k.GetValue("MachineGuid") == null) k.SetValue("MachineGuid", System.Guid.NewGuid().ToString()); }'
