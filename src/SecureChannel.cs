@@ -44,7 +44,11 @@ internal sealed class SecureChannel : IDisposable
         else
         {
             ssl = new SslStream(tunnel, false, (_, remote, _, _) => remote != null && IsPinnedCertificate(remote, fingerprint));
-            using var own = CreateSessionCertificate();
+            X509Certificate2 own;
+            // A runtime without certificate creation cannot open the customer end.
+            try { own = CreateSessionCertificate(); }
+            catch (Exception ex) when (ex is TypeLoadException or MissingMethodException or PlatformNotSupportedException) { ssl.Dispose(); throw new AuthenticationException("Canale protetto non disponibile su questo sistema.", ex); }
+            using var ownCertificate = own;
             await Compat.WaitAsync(ssl.AuthenticateAsServerAsync(own, true, SslProtocols.Tls12, false), cancellation).ConfigureAwait(false);
             if (!ssl.IsMutuallyAuthenticated) throw new AuthenticationException("Tecnico non verificato.");
         }

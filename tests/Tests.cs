@@ -1,0 +1,157 @@
+// Runs each check in turn and exits non-zero when one fails. The relay checks need the stand-in
+// from stubs/ running (see README).
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using DalsaRio.Commands;
+using DalsaRio.Desktop;
+using DalsaRio.Protocol;
+
+static class Tests
+{
+    static int failures;
+
+    static int Main()
+    {
+        Run("address check refuses other servers", AddressCheck);
+        Run("customer registers and an operator session connects through the relay", RelaySession);
+        Run("consent refusal ends the request on both sides", RelayRefusal);
+        Run("customer session policy", SessionPolicy);
+        Run("message JSON keeps the protocol names", MessageJson);
+        Run("command line value is required", CommandLineValue);
+        Run("update: same version is not newer, a wrong hash is refused", Updates);
+        Run("certificate pin and transport trust rules", PinnedOperator);
+        Console.WriteLine(failures == 0 ? "all passed" : failures + " failed");
+        return failures == 0 ? 0 : 1;
+    }
+
+    static void Run(string name, Func<Task> test)
+    {
+        try { test().GetAwaiter().GetResult(); Console.WriteLine("ok   " + name); }
+        catch (Exception ex) { failures++; Console.WriteLine("FAIL " + name + ": " + ex); }
+    }
+
+    static void Check(bool condition, string what) { if (!condition) throw new Exception(what); }
+
+    static async Task<T> Throws<T>(Func<Task> action) where T : Exception
+    {
+        try { await action(); }
+        catch (T expected) { return expected; }
+        throw new Exception("expected " + typeof(T).Name);
+    }
+
+    static async Task AddressCheck()
+    {
+        foreach (var address in new[] { "wss://assistenza.example", "ws://support.example", "wss://support.example:8443", "wss://support.example/ws", "wss://user@support.example" })
+        {
+            using var link = new LinkConnection();
+            await Throws<ArgumentException>(() => link.ConnectAsync(address, false, ""));
+        }
+    }
+
+    sealed class Side : IDisposable
+    {
+        public readonly LinkConnection Link = new();
+        readonly BlockingCollection<Message> received = new();
+        public Side() { Link.Received += received.Add; }
+        public Message Next(string type)
+        {
+            while (received.TryTake(out var message, 10000)) if (message.Type == type) return message;
+            throw new Exception("no " + type);
+        }
+        public void Dispose() => Link.Dispose();
+    }
+
+    static async Task<(Side customer, Side technician, string code)> Pair()
+    {
+        var customer = new Side();
+        customer.Link.DiagnosticDeviceKey = Guid.NewGuid().ToString("N");
+        await customer.Link.ConnectAsync("wss://support.example", false, "");
+        var code = customer.Next("registered").Code!;
+        Check(code.Length == 9, "nine-digit code");
+        var technician = new Side();
+        await technician.Link.ConnectAsync("wss://support.example", true, "operator-token");
+        technician.Next("ready");
+        Check(technician.Next("clients").Clients!.Any(client => client.Code == code) || technician.Next("clients").Clients!.Any(client => client.Code == code), "customer listed");
+        await technician.Link.SendAsync(new Message("request", code, null, null, null, null, "Rossi"));
+        return (customer, technician, code);
+    }
+
+    static async Task RelaySession()
+    {
+        var (customer, technician, _) = await Pair();
+        using (customer) using (technician)
+        {
+            var pending = technician.Next("pending");
+            var consent = customer.Next("consent_required");
+            Check(consent.SessionId == pending.SessionId && consent.ExpiresIn > 0, "consent request for the pending session");
+            await customer.Link.SendAsync(new Message("consent", null, null, consent.SessionId, true));
+            Check(customer.Next("connected").SessionId == technician.Next("connected").SessionId, "one session id");
+            Check(customer.Link.Tunnel != null && technician.Link.Tunnel != null, "tunnels");
+            await technician.Link.SendAsync(new Message("session_started", SessionId: pending.SessionId));
+            Check(DateTimeOffset.TryParse(technician.Next("assistance_started").StartedAt, out _), "start time");
+            await customer.Link.SendAsync(new Message("disconnect", SessionId: pending.SessionId));
+            Check(technician.Next("ended").SessionId == pending.SessionId, "operator told of the end");
+        }
+    }
+
+    static async Task RelayRefusal()
+    {
+        var (customer, technician, _) = await Pair();
+        using (customer) using (technician)
+        {
+            var consent = customer.Next("consent_required");
+            await customer.Link.SendAsync(new Message("consent", null, null, consent.SessionId, false));
+            technician.Next("ended");
+            customer.Next("ended");
+        }
+    }
+
+    static Task SessionPolicy()
+    {
+        Check(CustomerSessionPolicy.CanStart(false, false, true), "customer with consent");
+        Check(!CustomerSessionPolicy.CanStart(false, false, false), "customer without consent");
+        Check(!CustomerSessionPolicy.CanStart(false, true, true), "laboratory session on a customer");
+        Check(CustomerSessionPolicy.CanStart(true, true, false), "laboratory session without consent");
+        Check(!CustomerSessionPolicy.CanStart(true, false, true), "customer session on the laboratory");
+        return Task.CompletedTask;
+    }
+
+    static Task MessageJson()
+    {
+        var text = Json.Serialize(new Message("consent", SessionId: "s", Accepted: true));
+        Check(text.Contains("\"Type\":\"consent\"") && text.Contains("\"Accepted\":true"), text);
+        var back = Json.Deserialize<Message>(System.Text.Encoding.UTF8.GetBytes("{\"Type\":\"connected\",\"SessionId\":\"x\",\"Laboratory\":true}"))!;
+        Check(back.Type == "connected" && back.SessionId == "x" && back.Laboratory, "read back");
+        return Task.CompletedTask;
+    }
+
+    static Task CommandLineValue()
+    {
+        Check(CommandLine.Value(new[] { "--apply-update", "job.json" }, "--apply-update") == "job.json", "value");
+        return Throws<InvalidDataException>(() => { CommandLine.Value(new[] { "--apply-update" }, "--apply-update"); return Task.CompletedTask; });
+    }
+
+    static async Task Updates()
+    {
+        var body = new byte[70000];
+        string Feed(string version, string hash) => "{\"schema\":1,\"product\":\"DalsaRio.Client\",\"version\":\"" + version + "\",\"url\":\"" + ClientUpdates.DownloadUrl + "\",\"size\":" + body.Length + ",\"sha256\":\"" + hash + "\"}";
+        Func<string, int, CancellationToken, Task<byte[]>> Fetch(string feed) => (url, _, _) => Task.FromResult(url == ClientUpdates.FeedUrl ? System.Text.Encoding.UTF8.GetBytes(feed) : body);
+        var current = new Version(2, 6, 1);
+        Check(await ClientUpdates.DownloadAsync(CancellationToken.None, null, Fetch(Feed("2.6.1", UpdateSignature.Hash(body))), current, Path.GetTempPath()) == null, "same version");
+        var error = await Throws<InvalidDataException>(() => ClientUpdates.DownloadAsync(CancellationToken.None, null, Fetch(Feed("2.7.0", new string('0', 64))), current, Path.GetTempPath()));
+        Check(error.Message == "Aggiornamento incompleto o alterato.", error.Message);
+    }
+
+    static Task PinnedOperator()
+    {
+        using var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2("/tmp/dalsario-relay/support.crt");
+        Check(!SecureChannel.IsPinnedCertificate(certificate, "5A7001620EEC97223B3EEE3E71F3DBE80AF3D75BEA358F299866DF277758DDF0"), "foreign certificate refused");
+        Check(SecureChannel.IsPinnedCertificate(certificate, UpdateSignature.Hash(certificate.RawData).ToLowerInvariant()), "own fingerprint, any case");
+        Check(!TransportTrust.Accept(certificate, System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors), "chain error without pin refused");
+        return Task.CompletedTask;
+    }
+}
