@@ -33,6 +33,8 @@ internal sealed class DesktopSession : IDisposable
     readonly AdaptiveVideo video = new();
     readonly MousePriority priority = new();
     LocalMouseMonitor? mouse;
+    MonitorInfo[] monitors = Array.Empty<MonitorInfo>();
+    readonly System.Collections.Generic.HashSet<int> pressedKeys = new(), pressedButtons = new();
     volatile int monitor;
     int sequence, disposed, failed;
 
@@ -72,22 +74,25 @@ internal sealed class DesktopSession : IDisposable
     {
         try
         {
-            var monitors = Screen.AllScreens.Select((screen, index) => new MonitorInfo(index, screen.Primary ? "Schermo principale" : "Schermo " + (index + 1), screen.Bounds.Left, screen.Bounds.Top, screen.Bounds.Width, screen.Bounds.Height)).ToArray();
+            monitors = Screen.AllScreens.Select((screen, index) => new MonitorInfo(index, screen.Primary ? "Schermo principale" : "Schermo " + (index + 1), screen.Bounds.Left, screen.Bounds.Top, screen.Bounds.Width, screen.Bounds.Height)).ToArray();
             await channel.SendAsync(PayloadKind.Monitors, Json.SerializeToUtf8Bytes(monitors), lifetime.Token).ConfigureAwait(false);
             await channel.SendAsync(PayloadKind.Permissions, new byte[] { 1 }, lifetime.Token).ConfigureAwait(false);
             await SetClipboardAsync(true).ConfigureAwait(false);
-            await CaptureLoopAsync(monitors).ConfigureAwait(false);
+            await CaptureLoopAsync().ConfigureAwait(false);
         }
         catch (Exception ex) { Fail(ex); }
     }
 
-    async Task CaptureLoopAsync(MonitorInfo[] monitors)
+    MonitorInfo Shown => monitors.FirstOrDefault(item => item.Index == monitor) ?? monitors[0];
+
+    async Task CaptureLoopAsync()
     {
         while (!lifetime.IsCancellationRequested)
         {
-            var target = monitors.FirstOrDefault(item => item.Index == monitor) ?? monitors[0];
+            var target = Shown;
+            var size = VideoGeometry.CaptureSize(new Rectangle(target.Left, target.Top, target.Width, target.Height), false);
             byte[] png;
-            try { png = Grab(target, video.ReducedColors); }
+            try { png = Grab(target, size, video.ReducedColors); }
             catch (Exception ex) when (ex is ExternalException or ArgumentException or NotSupportedException or InvalidOperationException)
             {
                 DiagnosticFailure?.Invoke(ex);
@@ -97,7 +102,7 @@ internal sealed class DesktopSession : IDisposable
             }
             var packet = new byte[44 + png.Length];
             int next = ++sequence;
-            int[] header = { 2, next, target.Width, target.Height, target.Index, 1, 0, 0, target.Width, target.Height, png.Length };
+            int[] header = { 2, next, size.Width, size.Height, target.Index, 1, 0, 0, size.Width, size.Height, png.Length };
             for (int i = 0; i < header.Length; i++) Binary.WriteInt32LittleEndian(packet, header[i], i * 4);
             Buffer.BlockCopy(png, 0, packet, 44, png.Length);
             var clock = Stopwatch.StartNew();
@@ -113,10 +118,12 @@ internal sealed class DesktopSession : IDisposable
         }
     }
 
-    static byte[] Grab(MonitorInfo target, bool reducedColors)
+    static byte[] Grab(MonitorInfo target, Size size, bool reducedColors)
     {
-        using var image = new Bitmap(target.Width, target.Height, reducedColors ? PixelFormat.Format16bppRgb565 : PixelFormat.Format24bppRgb);
-        using (var graphics = Graphics.FromImage(image)) graphics.CopyFromScreen(target.Left, target.Top, 0, 0, new Size(target.Width, target.Height));
+        using var screen = new Bitmap(target.Width, target.Height, PixelFormat.Format24bppRgb);
+        using (var graphics = Graphics.FromImage(screen)) graphics.CopyFromScreen(target.Left, target.Top, 0, 0, new Size(target.Width, target.Height));
+        using var image = new Bitmap(size.Width, size.Height, reducedColors ? PixelFormat.Format16bppRgb565 : PixelFormat.Format24bppRgb);
+        using (var graphics = Graphics.FromImage(image)) graphics.DrawImage(screen, 0, 0, size.Width, size.Height);
         using var output = new MemoryStream();
         image.Save(output, ImageFormat.Png);
         return output.ToArray();
@@ -195,16 +202,34 @@ internal sealed class DesktopSession : IDisposable
         {
             switch (command.Kind)
             {
-                case "move": SetCursorPos(command.X, command.Y); break;
-                case "button": mouse_event(command.Button switch { 1 => command.Pressed ? 0x02u : 0x04u, 2 => command.Pressed ? 0x08u : 0x10u, _ => command.Pressed ? 0x20u : 0x40u }, 0, 0, 0, UIntPtr.Zero); break;
+                // X and Y run 0..65535 across the shown image, so they map back onto that monitor.
+                case "move": var target = Shown; SetCursorPos(target.Left + (int)(command.X * (target.Width - 1L) / 65535), target.Top + (int)(command.Y * (target.Height - 1L) / 65535)); break;
+                case "button": Button(command.Button, command.Pressed); break;
                 case "wheel": mouse_event(0x0800, 0, 0, command.Delta, UIntPtr.Zero); break;
-                case "key": keybd_event((byte)command.Key, 0, command.Pressed ? 0u : 2u, UIntPtr.Zero); break;
+                case "key": Key(command.Key, command.Pressed); break;
+                // Lifts every key and button that this session pressed.
+                case "release":
+                    foreach (var key in pressedKeys.ToArray()) Key(key, false);
+                    foreach (var button in pressedButtons.ToArray()) Button(button, false);
+                    break;
             }
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
         {
             Status?.Invoke("Controllo remoto di mouse e tastiera disponibile solo su Windows.");
         }
+    }
+
+    void Key(int key, bool pressed)
+    {
+        keybd_event((byte)key, 0, pressed ? 0u : 2u, UIntPtr.Zero);
+        if (pressed) pressedKeys.Add(key); else pressedKeys.Remove(key);
+    }
+
+    void Button(int button, bool pressed)
+    {
+        mouse_event(button switch { 1 => pressed ? 0x02u : 0x04u, 2 => pressed ? 0x08u : 0x10u, _ => pressed ? 0x20u : 0x40u }, 0, 0, 0, UIntPtr.Zero);
+        if (pressed) pressedButtons.Add(button); else pressedButtons.Remove(button);
     }
 
     public Task SendInputAsync(InputCommand command) => channel.SendAsync(PayloadKind.Input, Json.SerializeToUtf8Bytes(command), lifetime.Token);

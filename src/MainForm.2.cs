@@ -102,6 +102,10 @@ namespace DalsaRio.Desktop
                 {
                     var window=new RemoteViewer(command=>SessionActionAsync(()=>desktop.SendInputAsync(command)),desktop.PreparePasteAsync);
                     viewer=window;
+                    // This window shares the clipboard through its owner hub while it or its viewer is active.
+                    operatorOwner?.RegisterOperatorClipboard(this,desktop);
+                    window.Activated += SelectClipboardOnActivate;
+                    _ = SelectOperatorClipboardAsync();
                     window.LocalInputBlockRequested += value=>SessionActionAsync(()=>desktop.SetLocalInputBlockedAsync(value));
                     desktop.InputBlockChanged += (blocked,available,error)=>Ui(()=>{if(session==desktop)window.SetLocalInputBlock(blocked,available,error);});
                     window.StopRequested += ()=>{if(viewer==window)CloseLink("Assistenza terminata.");};

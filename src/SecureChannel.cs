@@ -1,7 +1,7 @@
 /*
  * End-to-end TLS between customer and operator, running inside the relayed session stream, so the
  * relay only forwards ciphertext. The operator presents its certificate as the TLS client; the
- * customer answers with a one-off certificate and accepts only an operator certificate whose
+ * customer answers with the given or a one-off certificate and accepts only an operator certificate whose
  * SHA-256 matches the pinned fingerprint. Payloads are framed as kind byte, 4-byte length, data.
  */
 using System;
@@ -45,10 +45,11 @@ internal sealed class SecureChannel : IDisposable
         {
             ssl = new SslStream(tunnel, false, (_, remote, _, _) => remote != null && IsPinnedCertificate(remote, fingerprint));
             X509Certificate2 own;
-            // A runtime without certificate creation cannot open the customer end.
-            try { own = CreateSessionCertificate(); }
+            // The customer answers with the given certificate, else with a one-off one; a runtime
+            // without certificate creation cannot make that.
+            try { own = certificate ?? CreateSessionCertificate(); }
             catch (Exception ex) when (ex is TypeLoadException or MissingMethodException or PlatformNotSupportedException) { ssl.Dispose(); throw new AuthenticationException("Canale protetto non disponibile su questo sistema.", ex); }
-            using var ownCertificate = own;
+            using var ownCertificate = certificate == null ? own : null;
             await Compat.WaitAsync(ssl.AuthenticateAsServerAsync(own, true, SslProtocols.Tls12, false), cancellation).ConfigureAwait(false);
             if (!ssl.IsMutuallyAuthenticated) throw new AuthenticationException("Tecnico non verificato.");
         }

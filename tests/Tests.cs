@@ -12,7 +12,7 @@ using DalsaRio.Protocol;
 
 static class Tests
 {
-    static int failures;
+    static int failures, passed;
 
     static int Main()
     {
@@ -24,13 +24,14 @@ static class Tests
         Run("command line value is required", CommandLineValue);
         Run("update: same version is not newer, a wrong hash is refused", Updates);
         Run("certificate pin and transport trust rules", PinnedOperator);
-        Console.WriteLine(failures == 0 ? "all passed" : failures + " failed");
+        Run("remote session behind the pin: frame, chat, input, clipboard", RemoteSession);
+        Console.WriteLine(passed + " passed, " + failures + " failed");
         return failures == 0 ? 0 : 1;
     }
 
     static void Run(string name, Func<Task> test)
     {
-        try { test().GetAwaiter().GetResult(); Console.WriteLine("ok   " + name); }
+        try { test().GetAwaiter().GetResult(); passed++; Console.WriteLine("ok   " + name); }
         catch (Exception ex) { failures++; Console.WriteLine("FAIL " + name + ": " + ex); }
     }
 
@@ -153,5 +154,57 @@ static class Tests
         Check(SecureChannel.IsPinnedCertificate(certificate, UpdateSignature.Hash(certificate.RawData).ToLowerInvariant()), "own fingerprint, any case");
         Check(!TransportTrust.Accept(certificate, System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors), "chain error without pin refused");
         return Task.CompletedTask;
+    }
+
+    sealed class TestClipboard : IClipboardBackend
+    {
+        public readonly TaskCompletionSource<string> Applied = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        public string Text = "";
+        public event Action<ClipboardContent>? Changed;
+        public long Revision => 1;
+        public void SetEnabled(bool enabled) { }
+        public Task<ClipboardContent?> CaptureAsync(CancellationToken ct) => Task.FromResult<ClipboardContent?>(ClipboardContent.Text(Text, Revision));
+        public Task ApplyAsync(ClipboardContent content, long expectedRevision, CancellationToken ct) { Applied.TrySetResult(System.Text.Encoding.UTF8.GetString(content.Bytes)); return Task.CompletedTask; }
+        public void Dispose() => Changed = null;
+    }
+
+    static async Task<T> Within<T>(Task<T> task) => await Task.WhenAny(task, Task.Delay(20000)) == task ? await task : throw new TimeoutException();
+
+    // Needs a display (xvfb-run); the session is opened with a test identity and its own fingerprint.
+    static async Task RemoteSession()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        foreach (var command in new[] { "req -x509 -newkey rsa:2048 -nodes -subj /CN=Operatore -keyout op.key -out op.crt", "pkcs12 -export -in op.crt -inkey op.key -out operatore.pfx -passout pass:prova -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1" })
+            using (var openssl = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("openssl", command) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true })!) { openssl.StandardError.ReadToEnd(); openssl.WaitForExit(); }
+        var identity = OperatorIdentity.Load(Path.Combine(folder, "operatore.pfx"), "prova");
+        using var certificate = identity.LoadCertificate();
+        RelayStream? toOperator = null;
+        var toCustomer = new RelayStream(Guid.NewGuid(), (data, ct) => toOperator!.FeedAsync(data, ct));
+        toOperator = new RelayStream(toCustomer.SessionId, (data, ct) => toCustomer.FeedAsync(data, ct));
+        var opening = SecureChannel.OpenAsync(toOperator, true, certificate, "", CancellationToken.None);
+        var customerChannel = await SecureChannel.OpenAsync(toCustomer, false, certificate, UpdateSignature.Hash(certificate.RawData), CancellationToken.None);
+        TestClipboard operatorClipboard = new() { Text = "dal tecnico" }, customerClipboard = new();
+        using var technician = new DesktopSession(await opening, true, true, operatorClipboard, true, Path.Combine(folder, "operator"));
+        using var customer = new DesktopSession(customerChannel, false, false, customerClipboard, true, Path.Combine(folder, "customer"));
+        var frame = new TaskCompletionSource<System.Drawing.Bitmap>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var operatorChat = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var customerChat = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var input = new TaskCompletionSource<InputCommand>(TaskCreationOptions.RunContinuationsAsynchronously);
+        technician.FrameReceived += (image, _) => frame.TrySetResult(image);
+        technician.ChatReceived += text => operatorChat.TrySetResult(text);
+        customer.ChatReceived += text => customerChat.TrySetResult(text);
+        customer.InputReceived += command => input.TrySetResult(command);
+        technician.Start();
+        customer.Start();
+        using (var image = await Within(frame.Task)) Check(image.Width <= 1920 && image.Height <= 1080, "frame within the video size");
+        await technician.SendChatAsync("buongiorno");
+        await customer.SendChatAsync("grazie");
+        Check(await Within(customerChat.Task) == "buongiorno" && await Within(operatorChat.Task) == "grazie", "chat both ways");
+        await technician.SendInputAsync(new InputCommand("key", 0, 0, 65, 0, 0, true));
+        Check((await Within(input.Task)).Key == 65, "input command delivered");
+        await technician.SetClipboardAsync(true);
+        await technician.SendClipboardAsync();
+        Check(await Within(customerClipboard.Applied.Task) == "dal tecnico", "clipboard text on the customer");
     }
 }
