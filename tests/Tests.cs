@@ -24,6 +24,7 @@ static class Tests
         Run("command line value is required", CommandLineValue);
         Run("update: same version is not newer, a wrong hash is refused", Updates);
         Run("certificate pin and transport trust rules", PinnedOperator);
+        Run("laboratory network only when every answer is 10.0.0.x and one pings back", LaboratoryDetection);
         Run("remote session behind the pin: frame, chat, input, clipboard", RemoteSession);
         Console.WriteLine(passed + " passed, " + failures + " failed");
         return failures == 0 ? 0 : 1;
@@ -154,6 +155,17 @@ static class Tests
         Check(SecureChannel.IsPinnedCertificate(certificate, UpdateSignature.Hash(certificate.RawData).ToLowerInvariant()), "own fingerprint, any case");
         Check(!TransportTrust.Accept(certificate, System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors), "chain error without pin refused");
         return Task.CompletedTask;
+    }
+
+    static async Task LaboratoryDetection()
+    {
+        Task<ClientNetworkMode> Detect(string[] answers, string? pingAnswer, int lookupMilliseconds = 0) => ClientNetwork.DetectAsync(
+            async ct => { await Task.Delay(lookupMilliseconds, ct); return answers.Select(System.Net.IPAddress.Parse).ToArray(); },
+            (address, _) => Task.FromResult(address.ToString() == pingAnswer ? address : null));
+        Check(await Detect(new[] { "10.0.0.33", "10.0.0.34" }, "10.0.0.34") == ClientNetworkMode.Laboratory, "laboratory");
+        Check(await Detect(new[] { "10.0.0.33", "10.1.0.33" }, "10.0.0.33") == ClientNetworkMode.Customer, "answer outside 10.0.0.x");
+        Check(await Detect(new[] { "10.0.0.33" }, null) == ClientNetworkMode.Customer, "no ping answer");
+        Check(await Detect(new[] { "10.0.0.33" }, "10.0.0.33", 4000) == ClientNetworkMode.Customer, "lookup past the deadline");
     }
 
     sealed class TestClipboard : IClipboardBackend
