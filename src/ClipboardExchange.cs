@@ -260,7 +260,7 @@ namespace DalsaRio.Desktop
                 var ct = transfer.Cancel.Token;
                 // entered records that the semaphore was taken, so finally releases it only when
                 // held. offered is set only after the cancellation check, so a copy cancelled
-                // while queued sends no cancel reply.
+                // while queued sends no cancel message.
                 await sending.WaitAsync(ct).ConfigureAwait(false); entered = true; ct.ThrowIfCancellationRequested(); offered = true;
                 await SendJsonAsync(PayloadKind.ClipboardOffer, new ClipboardOffer { Id = transfer.Id, Kind = content.Kind, Entries = content.Entries }).ConfigureAwait(false);
                 // No data is sent until the receiver answers "ready", and it must answer within 30
@@ -310,9 +310,15 @@ namespace DalsaRio.Desktop
                 // Failing Ready and Completion releases every caller waiting on this copy. The
                 // peer is told to cancel only after an offer was actually sent.
                 transfer.Stop(); transfer.Ready.TrySetCanceled(); transfer.Completion.TrySetException(ex);
-                if (offered && !lifetime.IsCancellationRequested) { try { await Reply(transfer.Id, "cancel").ConfigureAwait(false); } catch (Exception inner) when (inner is IOException || inner is OperationCanceledException || inner is ObjectDisposedException) { } }
+                if (offered && !lifetime.IsCancellationRequested) { try { await SendJsonAsync(PayloadKind.ClipboardCancel, new ClipboardOffer { Id = transfer.Id }).ConfigureAwait(false); } catch (Exception inner) when (inner is IOException || inner is OperationCanceledException || inner is ObjectDisposedException) { } }
             }
             finally { transfer.Done = true; transfer.Cancel.Dispose(); if (entered) sending.Release(); }
+        }
+
+        /// <summary>Fails the wait for "ready", or the wait for the result once "ready" has come.</summary>
+        private static void Fail(Outgoing transfer, Exception error)
+        {
+            if (!transfer.Ready.TrySetException(error)) transfer.Completion.TrySetException(error);
         }
 
         private static async Task WaitReply(Task<bool> task, CancellationToken ct)
@@ -351,12 +357,13 @@ namespace DalsaRio.Desktop
                         // The revision is captured before the transfer starts, so ApplyAsync can
                         // refuse it if the local clipboard changes meanwhile. Only file payloads
                         // count toward the 2 GiB cache limit.
-                        long revision = backend.Revision, bytes = cacheBytes + (offer.Kind == "files" ? offer.Entries.Sum(entry => entry.Length) : 0);
+                        long revision = backend.Revision, bytes;
+                        lock (gate) bytes = cacheBytes + (offer.Kind == "files" ? offer.Entries.Sum(entry => entry.Length) : 0);
                         if (!allowed || bytes > 2147483648L)
                         {
                             await Reply(offer.Id, allowed ? "full" : "denied").ConfigureAwait(false);
                         }
-                        else { ClipboardContent.Validate(offer.Kind, offer.Entries); incoming = new Incoming(offer, cache, revision); cacheBytes += offer.Entries.Sum(entry => entry.Length); await Reply(offer.Id, "ready").ConfigureAwait(false); }
+                        else { ClipboardContent.Validate(offer.Kind, offer.Entries); lock (gate) { incoming = new Incoming(offer, cache, revision); cacheBytes += offer.Entries.Sum(entry => entry.Length); } await Reply(offer.Id, "ready").ConfigureAwait(false); }
                         break;
                     }
                     case PayloadKind.ClipboardResult:
@@ -367,10 +374,10 @@ namespace DalsaRio.Desktop
                             {
                                 case "ready": outgoing.Ready.TrySetResult(true); break;
                                 case "ok": outgoing.Completion.TrySetResult(true); break;
-                                case "full": outgoing.Ready.TrySetException(new IOException("Memoria ricezione appunti esaurita.")); break;
-                                case "invalid": outgoing.Ready.TrySetException(new IOException("Il computer remoto ha trovato l'area appunti modificata. Ripeti Copia.")); break;
-                                case "stale": outgoing.Ready.TrySetException(new IOException("Gli appunti sono cambiati prima dell'arrivo: ripeti Copia.")); break;
-                                default: outgoing.Ready.TrySetException(new IOException("Accesso appunti negato dall'operatore remoto.")); break;
+                                case "full": Fail(outgoing, new IOException("Memoria ricezione appunti esaurita.")); break;
+                                case "invalid": Fail(outgoing, new IOException("Il computer remoto ha trovato l'area appunti modificata. Ripeti Copia.")); break;
+                                case "stale": Fail(outgoing, new IOException("Gli appunti sono cambiati prima dell'arrivo: ripeti Copia.")); break;
+                                default: Fail(outgoing, new IOException("Accesso appunti negato dall'operatore remoto.")); break;
                             }
                         break;
                     }

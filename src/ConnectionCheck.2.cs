@@ -104,10 +104,9 @@ namespace DalsaRio.Desktop
         {
             void Mark(string stage) => File.WriteAllText(reportPath, Json.Serialize(new { Status = "RUNNING", Stage = stage, Runtime = ".NET Framework 4.8" }));
             Mark("Start");
-            // The budget is at least 45 s. It rises to 100 s when the idle or clipboard check
-            // runs, and grows with activeSeconds. For example, activeSeconds = 60 gives max(105,
-            // 45) = 105 s.
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(System.Math.Max(activeSeconds + 45, checkIdle || checkClipboard ? 100 : 45)));
+            // The budget is 45 s, or 100 s when the idle or clipboard check runs, plus
+            // activeSeconds. For example, activeSeconds = 60 with the idle check gives 160 s.
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(activeSeconds + (checkIdle || checkClipboard ? 100 : 45)));
             var ct = timeout.Token;
             var identity = OperatorIdentity.Load();
             using var customer = new LinkConnection();
@@ -257,13 +256,13 @@ namespace DalsaRio.Desktop
                 MonitorsCount = monitors.Length,
                 RequestedMonitorChanged = monitorChanged,
                 ControlEnabledAndConfirmed = true,
-                ControlRevocationConfirmed = false,
+                ControlRevocationConfirmed = true,
                 ConsentRequiredForEveryControlChange = false,
                 IdleSeconds = checkIdle ? 45 : 0,
                 ClipboardVerification = checkClipboard,
                 ClipboardCacheWrites = checkClipboard,
                 ClipboardCacheSurvivedProcesses = false,
-                ClipboardCopiedBetweenApplications = true,
+                ClipboardCopiedBetweenApplications = checkClipboard,
                 ActiveSeconds = activeSeconds,
                 ActiveFramesReceived = continuousFrames,
                 ActiveAverageFps = continuousSeconds > 0 ? Math.Round(continuousFrames / continuousSeconds, 2) : 0

@@ -217,9 +217,9 @@ namespace DalsaRio.Desktop
         }
 
         /// <summary>
-        /// The timeout is activeSeconds+45 seconds, raised to at least 100 when any optional long
-        /// check is on. For example, activeSeconds 60 with checkClipboard gives max(105,100)=105 s,
-        /// and with no options it gives max(45,45)=45 s.
+        /// The timeout is activeSeconds plus 45 seconds, or plus 100 when any optional long check
+        /// is on. For example, activeSeconds 60 with checkClipboard gives 160 s, and with no
+        /// options and no active phase it gives 45 s.
         /// </summary>
         public static async Task RunAsync(string reportPath, bool checkIdle = false,
             bool checkClipboard = false, int activeSeconds = 0,
@@ -238,9 +238,8 @@ namespace DalsaRio.Desktop
             };
             checkpoint("Start");
             using (var timeout =
-                new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(
-                    activeSeconds + 45,
-                    checkIdle || checkClipboard || checkProtectedDesktop ? 100 : 45))))
+                new CancellationTokenSource(TimeSpan.FromSeconds(activeSeconds +
+                    (checkIdle || checkClipboard || checkProtectedDesktop ? 100 : 45))))
             {
             var ct = timeout.Token;
             var identity = OperatorIdentity.Load();

@@ -38,7 +38,7 @@ public sealed partial class MainForm : Form
     /// cleared when the link is lost, and requesting and detailsOpen block a second request while
     /// one is in flight or its details dialog is open.
     /// </summary>
-    bool registered, connecting, requesting, detailsOpen;
+    bool registered, connecting, requesting, detailsOpen, temporaryCode;
     readonly bool autoReconnect;
     /// <summary>
     /// reconnectAt is set five seconds ahead by LoseConnection and checked by the ticker.
@@ -641,6 +641,7 @@ public sealed partial class MainForm : Form
                 registered = true;
                 SetReadiness(current.IsHealthy);
                 // A missing ExpiresIn marks a permanent code for this PC.
+                temporaryCode = message.ExpiresIn != null;
                 expiry.Text = message.ExpiresIn == null ? "Codice fisso di questo PC" : "Codice temporaneo · aggiorna il programma cliente";
                 SetStatus("", false);
                 break;
@@ -832,9 +833,8 @@ public sealed partial class MainForm : Form
             requesting = false;
             consentExpiry = default;
             localSessionConsent = false;
-            // A customer with a code keeps the fixed-code note, and everyone else gets a blank
-            // line.
-            expiry.Text = !isOperator && code.Text.Length > 0 ? "Codice fisso di questo PC" : " ";
+            // A customer with a code gets its code note back, and everyone else gets a blank line.
+            expiry.Text = !isOperator && code.Text.Length > 0 ? (temporaryCode ? "Codice temporaneo · aggiorna il programma cliente" : "Codice fisso di questo PC") : " ";
             consentPanel.Visible = false;
             SetStatus(reason, false);
             UpdateActions(connection != null);

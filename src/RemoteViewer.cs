@@ -112,7 +112,7 @@ internal sealed class RemoteViewer : Form
         fillingMonitors = true; monitors.Items.Clear();
         // At most 32 monitors are listed.
         foreach (MonitorInfo item in values.Take(32)) monitors.Items.Add(new MonitorChoice(item));
-        if (monitors.Items.Count > 0) monitors.SelectedIndex = 0;
+        if (monitors.Items.Count > 0) monitors.SelectedIndex = Math.Max(0, monitors.Items.Cast<MonitorChoice>().ToList().FindIndex(item => item.Info.Index == desiredMonitor));
         fillingMonitors = false;
     }
     /// <summary>

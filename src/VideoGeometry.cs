@@ -17,7 +17,7 @@ internal static class VideoGeometry
     /// </summary>
     internal static bool Valid(int width, int height, bool native) =>
         width > 0 && height > 0 && width <= (native ? 8192 : 1920) &&
-        height <= (native ? 8192 : 1920) && (long)width * height <= MaximumPixels;
+        height <= (native ? 8192 : 1080) && (long)width * height <= MaximumPixels;
     /// <summary>
     /// Example: a non-native 3840×2160 monitor gives scale 0.5, so 1920×1080; at quality 3 the
     /// scale becomes 0.333, so 1280×720. It never upscales, and each side is at least 1.

@@ -204,12 +204,12 @@ internal sealed class WindowsClipboard : IClipboardBackend, IChangedClipboardBac
             timer.Tick += (_, _) =>
             {
                 if (!owner.enabled || owner.disposed) { timer.Stop(); return; }
+                var previous = seen;
                 try
                 {
                     if (GetClipboardSequenceNumber() != seen)
                     {
                         var content = CaptureContent();
-                        seen = GetClipboardSequenceNumber();
                         if (content is not null) owner.Changed?.Invoke(content);
                     }
                     // One successful pass stops the timer, which keeps ticking only while the
@@ -219,7 +219,8 @@ internal sealed class WindowsClipboard : IClipboardBackend, IChangedClipboardBac
                 catch (ExternalException)
                 {
                     // A busy clipboard is retried on each tick, giving up after 8 tries, about one
-                    // second.
+                    // second. The copy stays unseen so the next tick captures it.
+                    seen = previous;
                     if (++retries >= 8)
                     {
                         timer.Stop();

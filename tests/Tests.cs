@@ -26,6 +26,7 @@ static class Tests
         Run("certificate pin and transport trust rules", PinnedOperator);
         Run("laboratory network only when every answer is 10.0.0.x and one pings back", LaboratoryDetection);
         Run("remote session behind the pin: frame, chat, input, clipboard", RemoteSession);
+        Run("remote screen: video size limit, chosen monitor kept when the list is refreshed", RemoteScreen);
         Console.WriteLine(passed + " passed, " + failures + " failed");
         return failures == 0 ? 0 : 1;
     }
@@ -173,10 +174,11 @@ static class Tests
         public readonly TaskCompletionSource<string> Applied = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public string Text = "";
         public event Action<ClipboardContent>? Changed;
-        public long Revision => 1;
+        public Exception? Refuse;
+        public long Revision { get; set; } = 1;
         public void SetEnabled(bool enabled) { }
         public Task<ClipboardContent?> CaptureAsync(CancellationToken ct) => Task.FromResult<ClipboardContent?>(ClipboardContent.Text(Text, Revision));
-        public Task ApplyAsync(ClipboardContent content, long expectedRevision, CancellationToken ct) { Applied.TrySetResult(System.Text.Encoding.UTF8.GetString(content.Bytes)); return Task.CompletedTask; }
+        public Task ApplyAsync(ClipboardContent content, long expectedRevision, CancellationToken ct) { if (Refuse != null) throw Refuse; Applied.TrySetResult(System.Text.Encoding.UTF8.GetString(content.Bytes)); return Task.CompletedTask; }
         public void Dispose() => Changed = null;
     }
 
@@ -218,5 +220,25 @@ static class Tests
         await technician.SetClipboardAsync(true);
         await technician.SendClipboardAsync();
         Check(await Within(customerClipboard.Applied.Task) == "dal tecnico", "clipboard text on the customer");
+        operatorClipboard.Revision = 2;
+        customerClipboard.Refuse = new InvalidOperationException();
+        var refused = technician.SendClipboardAsync();
+        Check(await Task.WhenAny(refused, Task.Delay(20000)) == refused && refused.Exception?.InnerException is IOException, "a refusal after the data is reported to the sender");
+    }
+
+    // Needs a display (xvfb-run).
+    static Task RemoteScreen()
+    {
+        Check(VideoGeometry.Valid(1920, 1080, false) && !VideoGeometry.Valid(1920, 1920, false), "non-native frames within 1920x1080");
+        var sent = new System.Collections.Generic.List<InputCommand>();
+        using var viewer = new RemoteViewer(sent.Add, () => Task.CompletedTask);
+        var monitors = viewer.Controls.OfType<System.Windows.Forms.FlowLayoutPanel>().SelectMany(panel => panel.Controls.OfType<System.Windows.Forms.ComboBox>()).Single();
+        MonitorInfo[] list = { new(0, "Primo", 0, 0, 1920, 1080), new(1, "Secondo", 1920, 0, 1920, 1080) };
+        viewer.SetMonitors(list);
+        monitors.SelectedIndex = 1;
+        viewer.SetMonitors(list);
+        monitors.SelectedIndex = 0;
+        Check(sent.Last().Kind == "monitor" && sent.Last().Key == 0, "switch back to the first monitor after a refresh");
+        return Task.CompletedTask;
     }
 }
