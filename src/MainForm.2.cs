@@ -78,8 +78,7 @@ namespace DalsaRio.Desktop
                     var accountingReady=new TaskCompletionSource<DateTimeOffset>(TaskCreationOptions.RunContinuationsAsynchronously);
                     assistanceStarted=accountingReady;
                     // Send the verified tunnel acknowledgement through the WebSocket.
-                    try{await current.SendAsync(new Message("session_started",SessionId:openingId));}
-                    catch{secure.Dispose();throw;}
+                    await current.SendAsync(new Message("session_started",SessionId:openingId));
                     using var accountingTimeout=CancellationTokenSource.CreateLinkedTokenSource(current.Cancellation);
                     // The operator waits at most 10 seconds for the server to confirm the
                     // accounting start. On timeout, fault or cancel, the channel is disposed and
@@ -142,7 +141,7 @@ namespace DalsaRio.Desktop
                 UpdateActions(true);
                 desktop.Start();
             }
-            catch(Exception ex) when(ex is System.IO.IOException||ex is System.Net.WebSockets.WebSocketException||ex is System.Security.Authentication.AuthenticationException||ex is OperationCanceledException||ex is System.Security.Cryptography.CryptographicException||ex is ObjectDisposedException)
+            catch(Exception ex) when(ex is System.IO.IOException||ex is System.Security.Authentication.AuthenticationException||ex is OperationCanceledException||ex is System.Security.Cryptography.CryptographicException||ex is ObjectDisposedException)
             {if(connection==current&&sessionId==openingId)LoseConnection(isOperator?"Impossibile avviare l'assistenza o registrarla sul server. Verifica che il server sia aggiornato.":"Impossibile verificare il tecnico o aprire la sessione protetta.");}
         }
     }

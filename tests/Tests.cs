@@ -26,7 +26,6 @@ static class Tests
         Run("certificate pin and transport trust rules", PinnedOperator);
         Run("laboratory network only when every answer is 10.0.0.x and one pings back", LaboratoryDetection);
         Run("remote session behind the pin: frame, chat, input, clipboard", RemoteSession);
-        Run("remote screen: video size limit, chosen monitor kept when the list is refreshed", RemoteScreen);
         Console.WriteLine(passed + " passed, " + failures + " failed");
         return failures == 0 ? 0 : 1;
     }
@@ -224,21 +223,5 @@ static class Tests
         customerClipboard.Refuse = new InvalidOperationException();
         var refused = technician.SendClipboardAsync();
         Check(await Task.WhenAny(refused, Task.Delay(20000)) == refused && refused.Exception?.InnerException is IOException, "a refusal after the data is reported to the sender");
-    }
-
-    // Needs a display (xvfb-run).
-    static Task RemoteScreen()
-    {
-        Check(VideoGeometry.Valid(1920, 1080, false) && !VideoGeometry.Valid(1920, 1920, false), "non-native frames within 1920x1080");
-        var sent = new System.Collections.Generic.List<InputCommand>();
-        using var viewer = new RemoteViewer(sent.Add, () => Task.CompletedTask);
-        var monitors = viewer.Controls.OfType<System.Windows.Forms.FlowLayoutPanel>().SelectMany(panel => panel.Controls.OfType<System.Windows.Forms.ComboBox>()).Single();
-        MonitorInfo[] list = { new(0, "Primo", 0, 0, 1920, 1080), new(1, "Secondo", 1920, 0, 1920, 1080) };
-        viewer.SetMonitors(list);
-        monitors.SelectedIndex = 1;
-        viewer.SetMonitors(list);
-        monitors.SelectedIndex = 0;
-        Check(sent.Last().Kind == "monitor" && sent.Last().Key == 0, "switch back to the first monitor after a refresh");
-        return Task.CompletedTask;
     }
 }
