@@ -46,7 +46,7 @@ internal sealed class ClientRelease {
         // from 65,536 to 33,554,432 bytes. The hash must be 64 hex digits and the version must
         // have a major of 1 or more.
         if (schema != 1 || product != "DalsaRio.Client" || url != ClientUpdates.DownloadUrl
-            || size is < 64 * 1024 or > 32 * 1024 * 1024 || sha256.Length != 64
+            || size is < 64 * 1024 or > ClientUpdates.MaxBytes || sha256.Length != 64
             || sha256.Any(c => !Uri.IsHexDigit(c)) || !Version.TryParse(version, out var parsed) || parsed.Major < 1)
             throw new InvalidDataException("Descrizione dell'aggiornamento non valida.");
         return parsed;

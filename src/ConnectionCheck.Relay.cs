@@ -135,7 +135,7 @@ namespace DalsaRio.Desktop
             await ReadAsync(technicianMessages, "connected", ct);
             Mark("RelayConnected");
             using var certificate = identity.LoadCertificate();
-            const string Fingerprint = "5A7001620EEC97223B3EEE3E71F3DBE80AF3D75BEA358F299866DF277758DDF0";
+            const string Fingerprint = ServiceTrust.OperatorCertificateHash;
             // Both ends pin the same fingerprint. The customer opens the channel as the server
             // side with no certificate, and the technician presents the operator certificate as
             // the client side.

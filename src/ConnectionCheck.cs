@@ -33,7 +33,7 @@ namespace DalsaRio.Desktop
         /// </summary>
         private static string Endpoint => LaboratoryProfile.Enabled
             ? "wss://10.0.0.33:5444"
-            : "wss://assistenza.example";
+            : ServiceTrust.ServerUrl;
 
         /// <summary>
         /// Pumps the form with DoEvents instead of a message loop, so each visibility check sees
@@ -298,7 +298,7 @@ namespace DalsaRio.Desktop
                 var certificate = identity.LoadCertificate();
                 try
                 {
-                const string evaluationThumbprint = "5A7001620EEC97223B3EEE3E71F3DBE80AF3D75BEA358F299866DF277758DDF0";
+                const string evaluationThumbprint = ServiceTrust.OperatorCertificateHash;
                 // Both ends of the inner TLS handshake start before either is awaited, because
                 // each handshake needs its peer running to complete; both pin the same thumbprint
                 // constant.

@@ -58,7 +58,7 @@ public sealed class LinkConnection : IDisposable
         // The callback is process-wide and replaced on each connect. The LAN endpoint passes only
         // with the pinned certificate, the public host is checked through TransportTrust.Accept
         // with the chain errors, and any other sender or host is rejected.
-        ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, _, errors) => sender is HttpWebRequest request && certificate != null && (request.RequestUri.Host == "10.0.0.33" && request.RequestUri.Port == 5444 ? SecureChannel.IsPinnedCertificate(certificate, "0ACFF7F7A59F2BF612B51800129FD6AB8CF1D3035FF4FB7083A5BECE2EFD4ACB") : request.RequestUri.Host == "support.example" && TransportTrust.Accept(certificate, errors));
+        ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, _, errors) => sender is HttpWebRequest request && certificate != null && (request.RequestUri.Host == "10.0.0.33" && request.RequestUri.Port == 5444 ? SecureChannel.IsPinnedCertificate(certificate, ServiceTrust.TransportCertificateHash) : request.RequestUri.Host == "support.example" && TransportTrust.Accept(certificate, errors));
         if (isOperator) socket.Options.SetRequestHeader("Authorization", "Bearer " + token);
         socket.Options.SetRequestHeader("X-MELVOLIX-Protocol", "2");
         if (!isOperator && identifyDevice)

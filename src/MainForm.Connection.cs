@@ -67,7 +67,7 @@ namespace DalsaRio.Desktop
                 // Only the operator presents a certificate. The customer side passes null and
                 // verifies the operator.
                 using var certificate=isOperator ? identity!.LoadCertificate() : null;
-                var secure=await SecureChannel.OpenAsync(current.Tunnel ?? throw new System.IO.IOException("Sessione assente."),isOperator,certificate,"5A7001620EEC97223B3EEE3E71F3DBE80AF3D75BEA358F299866DF277758DDF0",current.Cancellation);
+                var secure=await SecureChannel.OpenAsync(current.Tunnel ?? throw new System.IO.IOException("Sessione assente."),isOperator,certificate,ServiceTrust.OperatorCertificateHash,current.Cancellation);
                 // The await may outlive the session it started for. If the link or the session id
                 // changed meanwhile, the new channel is disposed and nothing is shown.
                 if(connection!=current || sessionId!=openingId){secure.Dispose();return;}

@@ -226,7 +226,7 @@ internal static class TransportTrust
             return false;
         // With no policy errors the certificate is accepted. Otherwise only chain errors are left,
         // and acceptance depends on the pin comparison.
-        return errors == SslPolicyErrors.None || SecureChannel.IsPinnedCertificate(certificate, "0ACFF7F7A59F2BF612B51800129FD6AB8CF1D3035FF4FB7083A5BECE2EFD4ACB");
+        return errors == SslPolicyErrors.None || SecureChannel.IsPinnedCertificate(certificate, ServiceTrust.TransportCertificateHash);
     }
 }
 
@@ -319,7 +319,7 @@ internal static class UpdateInstaller
         Signal(job.Ready);
         if (job.Service)
         {
-            using ServiceController service = new("DalsaRioLaboratory");
+            using ServiceController service = new(LaboratoryService.Name);
             // WaitForStatus throws if the service has not stopped within 45 seconds, and that ends
             // Apply before anything is replaced.
             if (service.Status != ServiceControllerStatus.Stopped) { service.Stop(); service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(45)); }
@@ -445,7 +445,7 @@ internal static class UpdateInstaller
         {
             if (service)
             {
-                using ServiceController serviceController = new("DalsaRioLaboratory");
+                using ServiceController serviceController = new(LaboratoryService.Name);
                 // The service receives the event name as a start argument.
                 serviceController.Start(new[] { "--update-complete", ready });
             }
@@ -456,7 +456,7 @@ internal static class UpdateInstaller
             if (signal.WaitOne(TimeSpan.FromSeconds(45))) return true;
             if (service)
             {
-                using ServiceController serviceController = new("DalsaRioLaboratory");
+                using ServiceController serviceController = new(LaboratoryService.Name);
                 if (serviceController.Status != ServiceControllerStatus.Stopped) { serviceController.Stop(); serviceController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30)); }
             }
             else if (process is { HasExited: false }) { process.Kill(); process.WaitForExit(5000); }
@@ -473,7 +473,7 @@ internal static class UpdateInstaller
     {
         using FileStream locked = new(target, FileMode.Open, FileAccess.Read, FileShare.Read);
         UpdateSignature.Verify(target);
-        if (service) { using ServiceController serviceController = new("DalsaRioLaboratory"); serviceController.Start(); return; }
+        if (service) { using ServiceController serviceController = new(LaboratoryService.Name); serviceController.Start(); return; }
         Process? process = Process.Start(new ProcessStartInfo(target) { Arguments = "--skip-update-once", UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(target) });
         process?.Dispose();
     }

@@ -151,7 +151,7 @@ static class Tests
     static Task PinnedOperator()
     {
         using var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2("/tmp/dalsario-relay/support.crt");
-        Check(!SecureChannel.IsPinnedCertificate(certificate, "5A7001620EEC97223B3EEE3E71F3DBE80AF3D75BEA358F299866DF277758DDF0"), "foreign certificate refused");
+        Check(!SecureChannel.IsPinnedCertificate(certificate, ServiceTrust.OperatorCertificateHash), "foreign certificate refused");
         Check(SecureChannel.IsPinnedCertificate(certificate, UpdateSignature.Hash(certificate.RawData).ToLowerInvariant()), "own fingerprint, any case");
         Check(!TransportTrust.Accept(certificate, System.Net.Security.SslPolicyErrors.RemoteCertificateChainErrors), "chain error without pin refused");
         return Task.CompletedTask;
