@@ -198,7 +198,7 @@ namespace DalsaRio.Desktop {
             try {
                 using (Process owner = Process.GetProcessById(configuration.OwnerPid)) {
                     return !owner.HasExited && owner.StartTime.ToUniversalTime().Ticks == configuration.OwnerStartedUtc &&
-                        owner.SessionId == (long)configuration.SessionId;
+                        owner.SessionId == configuration.SessionId;
                 }
             } catch (Exception ex) when (ex is ArgumentException || ex is Win32Exception || ex is InvalidOperationException) {
                 return false;
@@ -212,7 +212,7 @@ namespace DalsaRio.Desktop {
         internal static void AcceptAgent(string id) {
             Configuration configuration = ReadConfiguration(id);
             using (Process current = Process.GetCurrentProcess()) {
-                if (current.SessionId != (long)configuration.SessionId || !OwnerAlive(configuration))
+                if (current.SessionId != configuration.SessionId || !OwnerAlive(configuration))
                     throw new InvalidOperationException("La finestra di assistenza iniziale non è più attiva.");
                 IsAgent = true; VerifyingSecureDesktop = configuration.VerifySecureDesktop;
                 ConnectionDiagnostics.Write("attended.agent.started.session=" + current.SessionId, null);

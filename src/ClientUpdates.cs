@@ -139,7 +139,7 @@ internal static class ClientUpdates {
         request.ServerCertificateValidationCallback = (_, certificate, _, errors) =>
             certificate is not null && TransportTrust.Accept(certificate, errors);
         // Cancellation aborts the request itself, not only the awaits.
-        using var noCancellation = cancellation.Register(request.Abort);
+        using var abortOnCancel = cancellation.Register(request.Abort);
         using var response = (HttpWebResponse) await Compat.WaitAsync(request.GetResponseAsync(), cancellation).ConfigureAwait(false);
         // ContentLength is -1 when the server sends none, and that passes here; the read loop
         // enforces the limit regardless.

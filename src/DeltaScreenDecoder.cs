@@ -29,8 +29,7 @@ namespace DalsaRio.Desktop {
         /// here.
         /// </summary>
         internal (Bitmap,int,int) Decode(byte[] packet,bool regions=false){
-            var frame=DecodeFrame(packet,regions,false,false);
-            return (frame.Item1,frame.Item2,frame.Item3);
+            return DecodeFrame(packet,regions,false,false);
         }
 
         internal (Bitmap,int,int) DecodeFrame(byte[] packet,bool regions,bool atomicFrames,bool grouped=false){

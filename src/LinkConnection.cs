@@ -95,12 +95,12 @@ public sealed class LinkConnection : IDisposable
                 {
                     // Binary data outside a session ends the loop, and the link is then reported
                     // closed.
-                    var user = Tunnel ?? throw new InvalidDataException("Dati fuori sessione.");
+                    var tunnel = Tunnel ?? throw new InvalidDataException("Dati fuori sessione.");
                     using var timeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
                     // A feed still pending after 15 seconds is cancelled, which also ends the
                     // loop.
                     timeout.CancelAfter(TimeSpan.FromSeconds(15));
-                    await user.FeedAsync(packet.Data, timeout.Token).ConfigureAwait(false);
+                    await tunnel.FeedAsync(packet.Data, timeout.Token).ConfigureAwait(false);
                     continue;
                 }
                 var message = Json.Deserialize<Message>(packet.Data) ?? throw new InvalidDataException("Messaggio vuoto.");

@@ -141,7 +141,7 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Latest online list from the server. Session windows also read their owner hub's copy.
     /// </summary>
-    DalsaRio.Protocol.OnlineClient[] onlineClients = Array.Empty<DalsaRio.Protocol.OnlineClient>();
+    OnlineClient[] onlineClients = Array.Empty<OnlineClient>();
     string assistanceClient = "";
     /// <summary>
     /// Measures only local time since assistance started, and is added to carriedSeconds for the
@@ -528,10 +528,10 @@ public sealed partial class MainForm : Form
     /// Rebuilds the list from scratch but restores the previous selection by code, so refreshes do
     /// not drop the operator's choice.
     /// </summary>
-    void ShowClients(DalsaRio.Protocol.OnlineClient[] clients)
+    void ShowClients(OnlineClient[] clients)
     {
         onlineClients = clients;
-        var selected = online.SelectedItems.Count > 0 ? ((DalsaRio.Protocol.OnlineClient)online.SelectedItems[0].Tag!).Code : null;
+        var selected = online.SelectedItems.Count > 0 ? ((OnlineClient)online.SelectedItems[0].Tag!).Code : null;
         online.BeginUpdate();
         online.Items.Clear();
         foreach (var client in clients)
@@ -658,8 +658,8 @@ public sealed partial class MainForm : Form
                 break;
             case "clients":
                 // The hub shows the list. Session windows only store it, and customers ignore it.
-                if (IsOperatorHub) ShowClients(message.Clients ?? Array.Empty<DalsaRio.Protocol.OnlineClient>());
-                else if (isOperator) onlineClients = message.Clients ?? Array.Empty<DalsaRio.Protocol.OnlineClient>();
+                if (IsOperatorHub) ShowClients(message.Clients ?? Array.Empty<OnlineClient>());
+                else if (isOperator) onlineClients = message.Clients ?? Array.Empty<OnlineClient>();
                 break;
             case "pong":
                 SetReadiness(registered && current.IsHealthy);
@@ -779,7 +779,7 @@ public sealed partial class MainForm : Form
         current?.Dispose();
         EndLocalSession(reason);
         SetReadiness(false);
-        if (isOperator) ShowClients(Array.Empty<DalsaRio.Protocol.OnlineClient>());
+        if (isOperator) ShowClients(Array.Empty<OnlineClient>());
         reconnectAt = DateTimeOffset.UtcNow.AddSeconds(5);
         UpdateActions(false);
     }

@@ -45,16 +45,16 @@ internal sealed class RemoteViewer : Form
     public RemoteViewer(Action<InputCommand> send,Func<Task> preparePaste)
     {
         this.send = send; Text = "DalsaRio · Schermo del cliente";Icon=BrandTheme.Icon; ClientSize = new Size(1200, 800); MinimumSize = new Size(740, 500); StartPosition = FormStartPosition.CenterScreen; Font = new Font("Segoe UI", 10F); BackColor = BrandTheme.Surface;
-        FlowLayoutPanel ac = new () { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(6) };
+        FlowLayoutPanel actions = new () { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(6) };
         Button stop = new() { Text = "Termina assistenza", AutoSize = true, BackColor = Color.FromArgb(180, 43, 52), ForeColor = Color.White, FlatStyle = FlatStyle.Flat }; BrandTheme.StyleButton(stop,true);
-        ac.Controls.Add(monitors); ac.Controls.Add(control); ac.Controls.Add(stop);
-        BrandTheme.StyleButton(blockLocal,false); ac.Controls.Add(blockLocal);
+        actions.Controls.Add(monitors); actions.Controls.Add(control); actions.Controls.Add(stop);
+        BrandTheme.StyleButton(blockLocal,false); actions.Controls.Add(blockLocal);
         // Disabled until SetLocalInputBlock reports the result, so repeated clicks cannot send
         // conflicting requests.
         blockLocal.Click += (_,_) => { blockLocal.Enabled=false; LocalInputBlockRequested?.Invoke(!localBlocked); };
-        Panel stat = new () { Dock = DockStyle.Bottom, Height = 42 };
-        stat.Controls.Add(status);
-        Controls.Add(canvas); Controls.Add(stat); Controls.Add(ac);
+        Panel statusBar = new () { Dock = DockStyle.Bottom, Height = 42 };
+        statusBar.Controls.Add(status);
+        Controls.Add(canvas); Controls.Add(statusBar); Controls.Add(actions);
         canvas.Input += command =>
         {
             // A release always gets through, even without control, so keys and buttons held
