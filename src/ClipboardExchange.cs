@@ -272,7 +272,7 @@ namespace DalsaRio.Desktop
                     using (var source = content.Kind == "files" ? new FileStream(content.Paths[index], FileMode.Open, FileAccess.Read, FileShare.Read, 65536, true) : (Stream)new MemoryStream(content.Bytes, false))
                     using (var hash = SHA256.Create())
                     {
-                        byte[] buffer = new byte[65536]; long offset = 0, expected = content.Entries[index].Length;
+                        byte[] buffer = new byte[FrameCodec.MaximumPayload]; long offset = 0, expected = content.Entries[index].Length;
                         while (offset < expected)
                         {
                             // Reads never go past the declared length. If the file has grown, the
